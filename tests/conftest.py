@@ -24,5 +24,5 @@ def warte(bedingung, sekunden=60):
     return False
 
 
-def seite(port, pfad="/"):
-    return urllib.request.urlopen("http://127.0.0.1:%d%s" % (port, pfad), timeout=5).read().decode()
+def seite(port):
+    return urllib.request.urlopen("http://127.0.0.1:%d/" % port, timeout=5).read().decode()
